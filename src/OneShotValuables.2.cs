@@ -29,6 +29,10 @@ namespace OneShotValuables
         public Action<Transform> Build;
     }
 
+    internal enum Loop { None, Hum }
+    internal enum Hit { Plink, Thud }
+    internal enum Blind { None, White }
+
     [HarmonyPatch(typeof(PhysGrabObjectImpactDetector), "DestroyObjectRPC")]
     internal static class DestroyObjectRpcPatch
     {
