@@ -13,7 +13,7 @@ namespace Example
     {
         private static void Main()
         {
-            GameContent.Load();
+            GameContent.Load(ValuableVolume.Type.Small, ValuableVolume.Type.Medium, ValuableVolume.Type.Big);
             // The loader: the plug-in goes on a new GameObject, then frames play at 60 a second.
             new GameObject("BepInEx_Manager").AddComponent<Plugin>();
             Play(0.5f);

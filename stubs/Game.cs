@@ -84,7 +84,7 @@ public static class GameContent
     public static PhysGrabber LocalGrabber { get; private set; }
 
     // Makes the camera, mixer groups and grabber once, and a fresh run whose one level holds a
-    // sample valuable of each given size (small, medium and big when none are given).
+    // sample valuable of each given size.
     public static Level Load(params ValuableVolume.Type[] sizes)
     {
         if (Camera == null)
@@ -100,7 +100,6 @@ public static class GameContent
         var level = ScriptableObject.CreateInstance<Level>();
         var preset = ScriptableObject.CreateInstance<LevelValuables>();
         level.ValuablePresets.Add(preset);
-        if (sizes.Length == 0) sizes = new[] { ValuableVolume.Type.Small, ValuableVolume.Type.Medium, ValuableVolume.Type.Big };
         foreach (var size in sizes) preset.ListOf(size).Add(new PrefabRef { Prefab = Sample(size) });
         new GameObject("Run Manager").AddComponent<RunManager>().levels.Add(level);
         return level;
