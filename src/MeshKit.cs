@@ -294,6 +294,7 @@ namespace OneShotValuables
             {
                 var copy = new Material(BaseMaterial);
                 if (copy.HasProperty("_Color") || copy.HasProperty("_BaseColor")) return copy;
+                UnityEngine.Object.Destroy(copy);
             }
             // Tried in order: built-in, URP, HDRP, then unlit shaders.
             var shader = Shader.Find("Standard") ?? Shader.Find("Universal Render Pipeline/Lit") ??
