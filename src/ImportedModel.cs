@@ -53,11 +53,11 @@ namespace OneShotValuables
                 {
                     float r = br.ReadSingle(), g = br.ReadSingle(), b = br.ReadSingle();
                     br.ReadSingle(); // не используется
-                    float smooth = br.ReadSingle();
+                    float glow = br.ReadSingle();
                     byte flags = br.ReadByte();
                     // The fields must be read in exactly the order they were written; any change
                     // shifts every read that follows.
-                    int vCount = br.ReadInt32(), idxCount = br.ReadInt32(), texLen = br.ReadInt32(), nrmLen = br.ReadInt32();
+                    int vCount = br.ReadInt32(), idxCount = br.ReadInt32(), texLen = br.ReadInt32(), emisLen = br.ReadInt32();
 
                     Vector3[] verts = new Vector3[vCount];
                     for (int i = 0; i < vCount; i++) verts[i] = new Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
@@ -69,7 +69,7 @@ namespace OneShotValuables
                     // Indices are 16-bit, so each part can address at most 65536 vertices.
                     for (int i = 0; i < idxCount; i++) tris[i] = br.ReadUInt16();
                     byte[] albedo = texLen > 0 ? br.ReadBytes(texLen) : null;
-                    byte[] normal = nrmLen > 0 ? br.ReadBytes(nrmLen) : null;
+                    byte[] emissive = emisLen > 0 ? br.ReadBytes(emisLen) : null;
 
                     var mesh = new Mesh { name = fileName + "_" + p };
                     mesh.vertices = verts;
@@ -81,16 +81,15 @@ namespace OneShotValuables
                     mesh.RecalculateBounds();
 
                     var tint = new Color(r, g, b, 1f);
-                    // The value read as smooth is used as emission strength unless noEmission is
-                    // set.
-                    float emission = noEmission ? 0f : smooth;
+                    // The glow value is used as emission strength unless noEmission is set.
+                    float emission = noEmission ? 0f : glow;
                     // Bit value 2 goes to the textured material; bit value 1 goes to Part.Outline.
-                    bool outline = (flags & 2) != 0;
+                    bool cutout = (flags & 2) != 0;
                     Transform t;
                     if (albedo != null)
                     {
-                        // есть текстура: материал с её цветом и картой нормалей
-                        var mat = MeshKit.GetTexturedMaterial(fileName + "_" + p, albedo, normal, outline, noEmission);
+                        // есть текстура: материал с её цветом и картой свечения
+                        var mat = MeshKit.GetTexturedMaterial(fileName + "_" + p, albedo, emissive, cutout, noEmission);
                         t = MeshKit.PartWithMaterial(parent, "Part" + p, mesh, mat);
                     }
                     else
