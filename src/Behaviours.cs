@@ -1,5 +1,3 @@
-using System;
-using System.Linq;
 using UnityEngine;
 
 namespace OneShotValuables;
@@ -227,7 +225,7 @@ internal class BlindOnHold : UnityEngine.MonoBehaviour
         float jitter = 0.88f + 0.12f * UnityEngine.Mathf.PerlinNoise(UnityEngine.Time.time * 9f, 0.5f);
         // The overlay clears its requests every LateUpdate, so this must be sent every frame while
         // held. Strength stays between about 0.88 and 1.
-        BlindOverlay.Request(new UnityEngine.Color(1f, 0.97f, 0.85f), 1f * jitter);
+        BlindOverlay.Request(new UnityEngine.Color(1f, 0.97f, 0.85f), jitter);
     }
 }
 
@@ -295,10 +293,9 @@ internal class BlindOverlay : UnityEngine.MonoBehaviour
         // Unscaled time keeps the overlay fading even when the game's time scale is zero.
         float dt = UnityEngine.Time.unscaledDeltaTime;
         // Удерживаемый — плавно нарастает/спадает.
-        float want = requested;
         // Rises at 3 per second and falls at 1.5, so a full whiteout clears in about 0.67 s after
         // the item is let go.
-        heldAlpha = UnityEngine.Mathf.MoveTowards(heldAlpha, want, dt * (want > heldAlpha ? 3f : 1.5f));
+        heldAlpha = UnityEngine.Mathf.MoveTowards(heldAlpha, requested, dt * (requested > heldAlpha ? 3f : 1.5f));
         // Runs after every Update, so requests made this frame have already been counted.
         requested = 0f;
 
@@ -376,7 +373,7 @@ internal class SunBurst : UnityEngine.MonoBehaviour
         var cam = FindPlayerCamera();
         if (cam == null) return;
         var camPos = cam.transform.position;
-        var toSun = (pos - camPos);
+        var toSun = pos - camPos;
         float dist = toSun.magnitude;
         // The lower bound keeps toSun / dist from dividing by almost zero.
         if (dist > maxDistance || dist < 0.01f) return;

@@ -49,13 +49,10 @@ namespace OneShotValuables
         }
     }
 
-    [BepInPlugin("oneshot.valuables", "OneShotValuables", "0.1.2")]
+    [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     [BepInDependency("REPOLib", BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
     {
-        /// <summary>
-        /// These must match the literals in the BepInPlugin attribute above.
-        /// </summary>
         public const string PluginGuid = "oneshot.valuables";
         public const string PluginName = "OneShotValuables";
         public const string PluginVersion = "0.1.2";
@@ -128,7 +125,7 @@ namespace OneShotValuables
                 Log.LogError("Не нашёл ни одной ванильной ценности для образца. Регистрация отменена.");
                 yield break;
             }
-            Log.LogInfo("Образцы найдены: " + string.Join(", ", new List<string>(sources.Keys)));
+            Log.LogInfo("Образцы найдены: " + string.Join(", ", sources.Keys));
 
             int ok = 0;
             foreach (var def in defs)
